@@ -1,9 +1,9 @@
 /*
  * Defines the public attribute type enum and the abstract base for every typed session attribute.
- * The constructor records the key and both type codes, then queries the driver once for the
- * attribute's name, session type, case sensitivity, readability, writability and serviced mode
- * commands, and stores the answers in fields. The descriptive properties return these stored
- * values and do not contact the driver again. Only derived classes read or write the attribute's
+ * The constructor records the key and both type codes in the fields declared in ImaqAttribute.cs,
+ * then queries the driver once for the attribute's session type, case sensitivity, readability,
+ * writability and serviced mode commands, and stores the answers in fields. The descriptive
+ * properties return these stored values and do not contact the driver again. Only derived classes read or write the attribute's
  * value, through the Session and Key exposed here.
  */
 using System;
@@ -28,22 +28,17 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
         Double,
         /// <include file='Imaq.Doc.xml' path='//Members[@name="ImaqAttributeType.String"]/Member/*'/>
         String,
+        /// <include file='Imaq.Doc.xml' path='//Members[@name="ImaqAttributeType.UInt32Array"]/Member/*'/>
+        UInt32Array,
         /// <include file='Imaq.Doc.xml' path='//Members[@name="ImaqAttributeType.Unknown"]/Member/*'/>
         Unknown
     }
 
     /// <include file='Imaq.Doc.xml' path='//Members[@name="ImaqAttribute"]/Class/*'/>
-    public abstract class ImaqAttribute
+    public abstract partial class ImaqAttribute
     {
         // Fields
         private ImaqAttributeSessionType _sessionType = ImaqAttributeSessionType.Unknown;
-        private String _name = null;
-        private Int32 _key = 0;
-        /// <summary>
-        /// Driver type code passed in by the collection. The public Type property returns
-        /// _attributeType instead.
-        /// </summary>
-        private ImaqAttrType _type = 0;
         private bool _canRead = false;
         private bool _canWrite = false;
         /// <summary>
@@ -51,26 +46,17 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
         /// </summary>
         private Double _caseSensitivity = 0;
         private ImaqModeCommand _modeCommands = ImaqModeCommand.None;
-        /// <summary>
-        /// Set from each subclass's constant, so a Boolean driver attribute reports Int32 here.
-        /// </summary>
-        private ImaqAttributeType _attributeType = ImaqAttributeType.Unknown;
-
-        // Cross-reference
-        private ImaqSession _session = null;
 
         #region Constructors
 
         internal ImaqAttribute(ImaqSession session, Int32 key, ImaqAttrType type, ImaqAttributeType attributeType)
         {
             _key = key;
-            _type = type;
-            _attributeType = attributeType;
+            _underlyingType = type;
+            _type = attributeType;
             _session = session;
 
             Int32 value;
-            // The name read here is the one the collection uses for lookups by name.
-            ImaqAttributeManager.GetAttribute(session.Handle, key, AttributeQueryType.Name, Int32.MaxValue, out _name);
             // One Int32 local is reused for each integer query, so each result is converted before
             // the next query overwrites it.
             ImaqAttributeManager.GetAttribute(session.Handle, key, AttributeQueryType.SessionType, out value);
@@ -128,40 +114,6 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
         }
 
         /// <summary>
-        /// Gets the key of the attribute.
-        /// </summary>
-        public Int32 Key
-        {
-            get
-            {
-                return _key;
-            }
-        }
-
-        /// <summary>
-        /// Gets the name of the attribute.
-        /// </summary>
-        public String Name
-        {
-            get
-            {
-                return _name;
-            }
-        }
-
-        /// <summary>
-        /// Internal so that the typed subclasses can reach the session handle when they read or
-        /// write values.
-        /// </summary>
-        internal ImaqSession Session
-        {
-            get
-            {
-                return _session;
-            }
-        }
-
-        /// <summary>
         /// Gets the mode command handled by the session.
         /// </summary>
         public ImaqModeCommand ServicedModeCommands
@@ -180,18 +132,6 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
             get
             {
                 return _sessionType;
-            }
-        }
-
-        /// <summary>
-        /// Gets the type of the attribute.
-        /// </summary>
-        public ImaqAttributeType Type
-        {
-            get
-            {
-                // Returns the wrapper's public type, not the driver's type code.
-                return _attributeType;
             }
         }
 

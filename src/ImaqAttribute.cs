@@ -3,7 +3,7 @@
  * declared value type. GetValue reads the attribute from the driver and boxes it as int, ulong,
  * double, string or uint[]. SetValue accepts certain boxed .NET types, converts the value to the
  * declared type and writes it. Name and DisplayName are fetched from the driver on each access,
- * while Key and Type come from fields set at construction.
+ * while Key and Type come from fields set by the constructor in ImaqAttribute.2.cs.
  */
 namespace NationalInstruments.Vision.Acquisition.Imaq
 {
@@ -16,7 +16,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 	/// <summary>
 	/// Represents a single IMAQ acquisition attribute.
 	/// </summary>
-	public class ImaqAttribute
+	public partial class ImaqAttribute
 	{
 		#region Private Constants
 		/// <summary>
@@ -36,17 +36,6 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 		/// </summary>
 		private ImaqAttrType _underlyingType;
 		private ImaqSession _session;
-		#endregion
-
-		#region Constructors
-		internal ImaqAttribute(ImaqSession session, int key,
-			ImaqAttrType underlyingType, ImaqAttributeType type)
-		{
-			_session = session;
-			_key = key;
-			_underlyingType = underlyingType;
-			_type = type;
-		}
 		#endregion
 
 		#region Internal Properties
@@ -376,17 +365,5 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 		}
 		#endregion
 
-		#region Object Overrides
-		/// <summary>
-		/// Overrides <see cref="Object.ToString"/>.
-		/// </summary>
-		public override string ToString()
-		{
-			// GetType().Name reports the runtime class, so a derived type shows its own name.
-			// Invariant culture keeps the formatting of the key independent of locale.
-			return string.Format(System.Globalization.CultureInfo.InvariantCulture,
-				"{0}: Key={1}, Type={2}", GetType().Name, _key, _type);
-		}
-		#endregion
 	}
 }

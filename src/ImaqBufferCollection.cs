@@ -110,7 +110,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 int actualSize = (int)(buffer.RowPixels * session.Height * buffer.BytesPerPixel);
 
                 // set the element address
-                ImaqBufferManager.SetBufferElement(_bufferListHandle, i, ImaqBufferItemType.Address, buffer.Buffer.ToInt32());
+                ImaqBufferManager.SetBufferElement(_bufferListHandle, i, ImaqBufferItemType.Address, buffer.Buffer.ToInt64());
                 // set the element size
                 ImaqBufferManager.SetBufferElement(_bufferListHandle, i, ImaqBufferItemType.Size, actualSize);
             }
