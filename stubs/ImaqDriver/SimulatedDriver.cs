@@ -230,11 +230,8 @@ namespace ImaqSimulation
 
         public static int SetAttribute(uint sessionId, int key, object value)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 SimulatedAttribute a;
                 if (!s.Attributes.TryGetValue(key, out a))
                     return AttributeNotFound;
@@ -267,7 +264,7 @@ namespace ImaqSimulation
                 else
                     a.Value = value;
                 return Success;
-            }
+            });
         }
 
         public static int GetCameraAttribute(uint sessionId, string name, out object value)
@@ -284,11 +281,8 @@ namespace ImaqSimulation
 
         public static int SetCameraAttribute(uint sessionId, string name, object value)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 object old;
                 if (!s.CameraAttributes.TryGetValue(name, out old))
                     return AttributeNotFound;
@@ -296,7 +290,7 @@ namespace ImaqSimulation
                     return InvalidParameter;
                 s.CameraAttributes[name] = value;
                 return Success;
-            }
+            });
         }
 
         private static int Int(Session s, int key)
@@ -328,11 +322,8 @@ namespace ImaqSimulation
         // Mode 0 shrinks the rectangle to the 4-pixel grid, mode 1 expands it; the result stays on the sensor.
         public static int FitRoi(uint sessionId, int mode, int[] roi)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 int right = roi[0] + roi[2], bottom = roi[1] + roi[3];
                 int grow = mode == 1 ? 3 : 0, shrink = mode == 1 ? 0 : 3;
                 int left = Math.Max(0, (roi[0] + shrink) / 4 * 4), top = Math.Max(0, (roi[1] + shrink) / 4 * 4);
@@ -345,17 +336,14 @@ namespace ImaqSimulation
                 roi[2] = right - left;
                 roi[3] = bottom - top;
                 return Success;
-            }
+            });
         }
 
         // Type 0 sets the table for even rows, 1 for odd rows and 2 for both.
         public static int SetLookupTable(uint sessionId, int type, int[] table)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 if (type < 0 || type > 2 || table.Length == 0)
                     return InvalidParameter;
                 if (type != 1)
@@ -363,7 +351,7 @@ namespace ImaqSimulation
                 if (type != 0)
                     s.Luts[1] = (int[])table.Clone();
                 return Success;
-            }
+            });
         }
         #endregion
 
@@ -423,41 +411,32 @@ namespace ImaqSimulation
 
         public static int Snap(uint sessionId, IntPtr destination, int rowPixels)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 long frame;
                 int status = NextFrame(s, out frame);
                 if (status == Success)
                     WriteFrame(s, frame, destination, rowPixels);
                 return status;
-            }
+            });
         }
 
         public static int GrabSetup(uint sessionId, bool startNow)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 s.List = null;
                 s.Grabbing = true;
                 s.Running = startNow;
                 s.LastGrab = -1;
                 return Success;
-            }
+            });
         }
 
         public static int Grab(uint sessionId, IntPtr destination, int rowPixels, bool waitForNext)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 if (!s.Grabbing || !s.Running)
                     return NotConfigured;
                 int status = Success;
@@ -466,7 +445,7 @@ namespace ImaqSimulation
                 if (status == Success)
                     WriteFrame(s, s.LastGrab, destination, rowPixels);
                 return status;
-            }
+            });
         }
         #endregion
 
@@ -582,11 +561,7 @@ namespace ImaqSimulation
 
         public static int Start(uint sessionId)
         {
-            lock (Sync)
-            {
-                Session s;
-                return Find(sessionId, out s) ? Start(s) : InvalidHandle;
-            }
+            return WithSession(sessionId, Start);
         }
 
         // A list that ends in Stop is filled at once; a looping list is filled as buffers are asked for.
@@ -649,15 +624,12 @@ namespace ImaqSimulation
 
         public static int Stop(uint sessionId)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 if (s.Running)
                     Finish(s);
                 return Success;
-            }
+            });
         }
 
         public static int Abort(uint sessionId, out uint lastBuffer)
@@ -692,29 +664,23 @@ namespace ImaqSimulation
         // Acquires one pass through the list and returns when it is done.
         public static int Acquire(uint sessionId)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 int status = Start(s);
                 for (int i = 0; status == Success && s.Running && i < s.List.Slots.Length; i++)
                     status = FillNext(s);
                 if (s.Running)
                     Finish(s);
                 return status;
-            }
+            });
         }
 
         // Starts the list on a worker thread. A list that ends in Stop calls back once when it is
         // filled; a looping list calls back after every buffer for as long as the callback returns nonzero.
         public static int AcquireAsync(uint sessionId, SimulatedCallback callback)
         {
-            lock (Sync)
+            return WithSession(sessionId, s =>
             {
-                Session s;
-                if (!Find(sessionId, out s))
-                    return InvalidHandle;
                 if (s.List == null)
                     return NotConfigured;
                 ThreadPool.QueueUserWorkItem(delegate
@@ -740,7 +706,7 @@ namespace ImaqSimulation
                     }
                 });
                 return Success;
-            }
+            });
         }
 
         // Finds the slot holding a buffer number, acquiring up to it on a running looping list.
