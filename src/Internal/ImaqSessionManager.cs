@@ -308,12 +308,12 @@ namespace NationalInstruments.Vision.Acquisition.Imaq.Internal
 
         internal static void ConfigureTrigger(ImaqSessionHandle handle, ImaqSignalDescriptor descriptor, int timeout, ImaqTriggerAction action)
         {
-            Check(SimulatedDriver.ConfigureTrigger(handle.Id, (int)descriptor.Type, descriptor.SignalIdentifier, ActiveHigh(descriptor), timeout, (int)action));
+            Check(SimulatedDriver.ConfigureTrigger(handle.Id, (int)descriptor.Type, descriptor.SignalIdentifier, ActiveHigh(descriptor), timeout, (int)action, 0));
         }
 
         internal static void ConfigureLineTrigger(ImaqSessionHandle handle, ImaqSignalDescriptor descriptor, uint skipCount)
         {
-            Check(SimulatedDriver.ConfigureTrigger(handle.Id, (int)descriptor.Type, descriptor.SignalIdentifier, ActiveHigh(descriptor), 0, (int)ImaqTriggerAction.Line));
+            Check(SimulatedDriver.ConfigureTrigger(handle.Id, (int)descriptor.Type, descriptor.SignalIdentifier, ActiveHigh(descriptor), 0, (int)ImaqTriggerAction.Line, (int)skipCount));
         }
 
         internal static void UnconfigureTrigger(ImaqSessionHandle handle, ImaqSignalDescriptor descriptor)

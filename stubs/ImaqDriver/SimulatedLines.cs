@@ -25,7 +25,7 @@ namespace ImaqSimulation
         private sealed class Trigger
         {
             public bool ActiveHigh;
-            public int Action, Timeout;
+            public int Action, Timeout, SkipCount;
         }
 
         private sealed class Waiter
@@ -125,7 +125,16 @@ namespace ImaqSimulation
             while (p.Mode == PulseTrain && p.Running && Handles.ContainsValue(p));
         }
 
-        // Every trigger whose action is not None holds the next frame until its line is active.
+        // How often the line has become active: lines start low and every change is counted in Edges.
+        private static int Activations(Session s, long line, bool activeHigh)
+        {
+            int edges;
+            s.Edges.TryGetValue(line, out edges);
+            return activeHigh ? (edges + 1) / 2 : edges / 2;
+        }
+
+        // Every trigger whose action is not None holds the next frame until its line is active; a Line
+        // trigger lets its skip count of activations go by first, an active line counting as the first.
         private static int WaitTriggers(Session s)
         {
             foreach (KeyValuePair<long, Trigger> pair in s.Triggers)
@@ -135,7 +144,9 @@ namespace ImaqSimulation
                     continue;
                 int timeout = t.Action == ActionLine ? Int(s, FrameWait) : t.Timeout;
                 DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeout);
-                while (Level(s, pair.Key) != t.ActiveHigh)
+                int skip = t.Action == ActionLine ? t.SkipCount : 0;
+                int seen = Activations(s, pair.Key, t.ActiveHigh) - (Level(s, pair.Key) == t.ActiveHigh ? 1 : 0);
+                while (Level(s, pair.Key) != t.ActiveHigh || Activations(s, pair.Key, t.ActiveHigh) - seen <= skip)
                 {
                     TimeSpan left = deadline - DateTime.UtcNow;
                     if (left <= TimeSpan.Zero)
@@ -155,11 +166,11 @@ namespace ImaqSimulation
             }
         }
 
-        public static int ConfigureTrigger(uint sessionId, int type, int identifier, bool activeHigh, int timeout, int action)
+        public static int ConfigureTrigger(uint sessionId, int type, int identifier, bool activeHigh, int timeout, int action, int skipCount)
         {
             return WithSession(sessionId, s =>
             {
-                s.Triggers[LineKey(type, identifier)] = new Trigger { ActiveHigh = activeHigh, Timeout = timeout, Action = action };
+                s.Triggers[LineKey(type, identifier)] = new Trigger { ActiveHigh = activeHigh, Timeout = timeout, Action = action, SkipCount = skipCount };
                 return Success;
             });
         }

@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using NationalInstruments.Vision;
 using NationalInstruments.Vision.Acquisition.Imaq;
 using Xunit;
@@ -325,8 +327,24 @@ namespace Imaq.Tests
                 Assert.Throws<ImaqException>(() => session.Snap(new VisionImage()));
                 input.Unconfigure();
                 session.Snap(new VisionImage());
-                input.Configure(ImaqTriggerAction.Line, 100, 2);
-                input.Unconfigure();
+                output.Configure(ImaqTriggerAction.Line, 3000, 2);
+                Task snap = Task.Factory.StartNew(() => session.Snap(new VisionImage()), TaskCreationOptions.LongRunning);
+                Thread.Sleep(300);
+                for (int i = 0; i < 2; i++)
+                {
+                    output.Drive(ImaqTriggerDriveSource.High);
+                    Thread.Sleep(50);
+                    output.Drive(ImaqTriggerDriveSource.Low);
+                }
+                Assert.False(snap.Wait(200));
+                output.Drive(ImaqTriggerDriveSource.High);
+                Assert.True(snap.Wait(5000));
+                output.Drive(ImaqTriggerDriveSource.Low);
+                output.Configure(ImaqTriggerAction.Line, 3000, 0);
+                snap = Task.Factory.StartNew(() => session.Snap(new VisionImage()), TaskCreationOptions.LongRunning);
+                output.Drive(ImaqTriggerDriveSource.High);
+                Assert.True(snap.Wait(5000));
+                output.Unconfigure();
 
                 session.Triggers.Clear();
                 Assert.Equal(0, session.Triggers.Count);
