@@ -353,10 +353,11 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 return;
 
             // Handlers run while the subscriber lock is held, so an add or remove from another
-            // thread waits until every handler has returned.
+            // thread waits until every handler has returned. They run from a copy of the list, so
+            // a handler may unsubscribe itself.
             lock (AcquireCompletedLockObject)
             {
-                foreach (EventHandler<AsyncCompletedEventArgs> handler in _acquireCompletedEventHandlers)
+                foreach (EventHandler<AsyncCompletedEventArgs> handler in _acquireCompletedEventHandlers.ToArray())
                 {
                     handler(sender, e);
                 }
@@ -851,9 +852,9 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
         {
             lock (_session.CallbackLockObject)
             {
-                // Returns without raising when the session handle is gone, so driver callbacks
-                // that arrive after closing produce no events.
-                if (_session.Handle == null)
+                // Returns without raising when the session handle is gone or this object was
+                // disposed, so driver callbacks that arrive after closing produce no events.
+                if (_session.Handle == null || _callbackManager == null)
                     return;
 
                 // With no dispatcher registered, meaning no AcquireCompleted subscribers, the

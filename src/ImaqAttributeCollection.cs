@@ -102,15 +102,15 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             if (attribute != null)
             {
-                this.Items.Add(attribute);
-
-                // The new item is last, so its position is Count - 1, and both tables record that
-                // position. Dictionary.Add throws ArgumentException if the key or the name is
-                // already present.
-                int index = this.Items.Count - 1;
-                _attributeKeyLookupTable.Add(key, index);
+                // The new item goes last, so its position is the current Count, and both tables
+                // record that position. Dictionary.Add throws ArgumentException if the name or the
+                // key is already present; the name is added first, because a repeated key also
+                // repeats its name, so a duplicate leaves the tables and the items unchanged.
+                int index = this.Items.Count;
                 // The name comes from the driver query made in the ImaqAttribute constructor.
                 _attributeNameLookupTable.Add(attribute.Name, index);
+                _attributeKeyLookupTable.Add(key, index);
+                this.Items.Add(attribute);
             }
         }
         #endregion

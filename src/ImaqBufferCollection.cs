@@ -64,16 +64,16 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
             : base(new List<ImaqBuffer>())
         {
             // A temporary VisionImage supplies the default border width for every buffer when the
-            // caller passes no border.
-            VisionImage image = new VisionImage();
-            Initialize(session, numElements, ImaqBufferCollectionType.VisionImage, image.BorderWidth, ImaqBufferLocation.System);
+            // caller passes no border; it is disposed once the collection is built.
+            using (VisionImage image = new VisionImage())
+                Initialize(session, numElements, ImaqBufferCollectionType.VisionImage, image.BorderWidth, ImaqBufferLocation.System);
         }
 
         internal ImaqBufferCollection(ImaqSession session, int numElements, ImaqBufferCollectionType collectionType)
             : base(new List<ImaqBuffer>())
         {
-            VisionImage image = new VisionImage();
-            Initialize(session, numElements, collectionType, image.BorderWidth, ImaqBufferLocation.System);
+            using (VisionImage image = new VisionImage())
+                Initialize(session, numElements, collectionType, image.BorderWidth, ImaqBufferLocation.System);
         }
 
         internal ImaqBufferCollection(ImaqSession session, int numElements, ImaqBufferCollectionType collectionType, int border) : base(new List<ImaqBuffer>())

@@ -76,7 +76,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
         /// <include file='Imaq.Doc.xml' path='//Members[@name="ImaqException.GetObjectData"]/Method/*'/>
         [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
-        protected virtual void GetObjectData(SerializationInfo info,
+        public override void GetObjectData(SerializationInfo info,
             StreamingContext context)
         {
             // Base data is written first, so the message and inner exception are serialized along

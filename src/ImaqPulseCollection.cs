@@ -104,15 +104,15 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
             if (!Enum.IsDefined(typeof(ImaqPulseMode), pulseMode))
                 throw ExceptionBuilder.InvalidEnumArgument("pulseMode", (int)pulseMode, typeof(ImaqPulseMode));
 
-            // A duplicate name throws before any ImaqPulse is constructed.
-            if (_pulseNameLookupTable.ContainsKey(name))
-                throw Internal.ExceptionBuilder.PulseAlreadyExists();
-
             ImaqPulse pulse;
             int pulseCollectionCount;
 
             lock (PulseCollectionLockObject)
             {
+                // A duplicate name throws before any ImaqPulse is constructed.
+                if (_pulseNameLookupTable.ContainsKey(name))
+                    throw Internal.ExceptionBuilder.PulseAlreadyExists();
+
                 // The pulse is built inside the lock, so if its constructor throws, neither the
                 // list nor the table changes.
                 pulse = new ImaqPulse(_session, name, delay, width, sourceDescriptor, destinationDescriptor, pulseMode);
@@ -179,14 +179,14 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
             if (!Enum.IsDefined(typeof(ImaqPulseMode), pulseMode))
                 throw ExceptionBuilder.InvalidEnumArgument("pulseMode", (int)pulseMode, typeof(ImaqPulseMode));
 
-            if (_pulseNameLookupTable.ContainsKey(name))
-                throw Internal.ExceptionBuilder.PulseAlreadyExists();
-
             ImaqPulse pulse;
             int pulseCollectionCount;
 
             lock (PulseCollectionLockObject)
             {
+                if (_pulseNameLookupTable.ContainsKey(name))
+                    throw Internal.ExceptionBuilder.PulseAlreadyExists();
+
                 pulse = new ImaqPulse(_session, name, timebase, delay, width, sourceDescriptor, destinationDescriptor, pulseMode);
                 _pulses.Add(pulse);
                 // Same index derivation as in the other overload: the pulse just appended sits at
@@ -221,11 +221,12 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 // three pulses, index 3 gets the greater-than-count error.
                 if (index < 0)
                     throw Internal.ExceptionBuilder.ArgumentLessThanZero("index");
-                if (index >= this.Count)
-                    throw Internal.ExceptionBuilder.ArgumentGreaterThanCount("index");
 
                 lock (PulseCollectionLockObject)
                 {
+                    if (index >= this.Count)
+                        throw Internal.ExceptionBuilder.ArgumentGreaterThanCount("index");
+
                     return _pulses[index];
                 }
             }

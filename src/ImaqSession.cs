@@ -840,6 +840,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
         /// The forwarder registered with the CallbackManager. It returns quietly once the session
         /// is closed; otherwise it calls every subscriber in subscription order while holding this
         /// event's lock, so subscribing on other threads waits until all handlers have returned.
+        /// The subscribers are called from a copy of the list, so a handler may unsubscribe itself.
         /// </summary>
         private void OnSnapImageCompleted(object sender, ImaqImageAcquiredEventArgs e)
         {
@@ -849,7 +850,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
             {
                 // The loop variable shares this method's name and hides it, so each call in the
                 // loop invokes a subscriber rather than this method.
-                foreach (EventHandler<ImaqImageAcquiredEventArgs> OnSnapImageCompleted in _snapImageCompletedEventHandlers)
+                foreach (EventHandler<ImaqImageAcquiredEventArgs> OnSnapImageCompleted in _snapImageCompletedEventHandlers.ToArray())
                 {
                     OnSnapImageCompleted(sender, e);
                 }
@@ -978,7 +979,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (SnapPixelArrayCompletedLockObject)
             {
-                foreach (EventHandler<ImaqPixelArrayAcquiredEventArgs> OnSnapPixelArrayCompleted in _snapPixelArrayCompletedEventHandlers)
+                foreach (EventHandler<ImaqPixelArrayAcquiredEventArgs> OnSnapPixelArrayCompleted in _snapPixelArrayCompletedEventHandlers.ToArray())
                 {
                     OnSnapPixelArrayCompleted(sender, e);
                 }
@@ -1216,7 +1217,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (GrabImageCompletedLockObject)
             {
-                foreach (EventHandler<ImaqImageAcquiredEventArgs> OnGrabImageCompleted in _grabImageCompletedEventHandlers)
+                foreach (EventHandler<ImaqImageAcquiredEventArgs> OnGrabImageCompleted in _grabImageCompletedEventHandlers.ToArray())
                 {
                     OnGrabImageCompleted(sender, e);
                 }
@@ -1331,7 +1332,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (GrabPixelArrayCompletedLockObject)
             {
-                foreach (EventHandler<ImaqPixelArrayAcquiredEventArgs> OnGrabPixelArrayCompleted in _grabPixelArrayCompletedEventHandlers)
+                foreach (EventHandler<ImaqPixelArrayAcquiredEventArgs> OnGrabPixelArrayCompleted in _grabPixelArrayCompletedEventHandlers.ToArray())
                 {
                     OnGrabPixelArrayCompleted(sender, e);
                 }
@@ -1571,7 +1572,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (SequenceSetupCompletedLockObject)
             {
-                foreach (EventHandler<AsyncCompletedEventArgs> OnSequenceSetupCompleted in _sequenceSetupCompletedEventHandlers)
+                foreach (EventHandler<AsyncCompletedEventArgs> OnSequenceSetupCompleted in _sequenceSetupCompletedEventHandlers.ToArray())
                 {
                     OnSequenceSetupCompleted(sender, e);
                 }
@@ -1714,7 +1715,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (SignalEventAcquiredLockObject)
             {
-                foreach (EventHandler<ImaqSignalEventArgs> OnSignalEventAcquired in _signalEventAcquiredEventHandlers)
+                foreach (EventHandler<ImaqSignalEventArgs> OnSignalEventAcquired in _signalEventAcquiredEventHandlers.ToArray())
                 {
                     OnSignalEventAcquired(sender, e);
                 }

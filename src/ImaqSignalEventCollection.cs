@@ -71,21 +71,22 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
             if (descriptor == null)
                 throw NationalInstruments.Restricted.ExceptionBuilderBase.ArgumentNull("descriptor");
 
-            // A signal is refused if its name is taken or if an equal descriptor (same type,
-            // trigger number, status and state) is already registered under any name. Each name
-            // therefore maps to one descriptor and each descriptor to one name.
-            if (_signalNameLookupTable.ContainsKey(name) || Contains(descriptor))
-                throw ExceptionBuilder.SignalAlreadyExists();
-
             lock (SignalEventCollectionLockObject)
             {
-                _signals.Add(descriptor);
-                _signalNameLookupTable.Add(name, descriptor);
+                // A signal is refused if its name is taken or if an equal descriptor (same type,
+                // trigger number, status and state) is already registered under any name. Each
+                // name therefore maps to one descriptor and each descriptor to one name.
+                if (_signalNameLookupTable.ContainsKey(name) || Contains(descriptor))
+                    throw ExceptionBuilder.SignalAlreadyExists();
+
                 // The name travels to the driver as the callback's data pointer, and the callback
                 // reads it back to find this entry. Starting the wait inside the lock means a
-                // callback that arrives at once blocks until both tables hold the signal.
+                // callback that arrives at once blocks until both tables hold the signal, and a
+                // wait that fails to start leaves both tables unchanged.
                 ImaqSessionManager.WaitForSignalAsync(_session.Handle, descriptor,
                     _waitForSignalDriverCallback, name);
+                _signals.Add(descriptor);
+                _signalNameLookupTable.Add(name, descriptor);
             }
         }
 
@@ -101,13 +102,12 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 if (index < 0)
                     throw ExceptionBuilder.ArgumentLessThanZero("index");
 
-                // Valid indexes run from 0 to Count - 1, and Count is read before the lock is
-                // taken.
-                if (index >= Count)
-                    throw ExceptionBuilder.ArgumentGreaterThanCount("index");
-
                 lock (SignalEventCollectionLockObject)
                 {
+                    // Valid indexes run from 0 to Count - 1, and Count is read under the lock.
+                    if (index >= Count)
+                        throw ExceptionBuilder.ArgumentGreaterThanCount("index");
+
                     return _signals[index];
                 }
             }
@@ -201,7 +201,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                     // on the next step.
                     foreach (string name in _signalNameLookupTable.Keys)
                     {
-                        if (System.Object.ReferenceEquals(descriptor, _signalNameLookupTable[name]))
+                        if (descriptor.Equals(_signalNameLookupTable[name]))
                         {
                             _signalNameLookupTable.Remove(name);
                             break;

@@ -61,16 +61,16 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
             if (descriptor == null)
                 throw NationalInstruments.Restricted.ExceptionBuilderBase.ArgumentNull("descriptor");
 
-            // Only the name has to be unique; two triggers may share the same descriptor.
-            if (_triggerNameLookupTable.ContainsKey(name))
-                throw ExceptionBuilder.TriggerAlreadyExists();
-
             ImaqTrigger trigger;
             int triggerIndex;
 
             // These lines need to be executed as one atomic operation
             lock (TriggerCollectionLockObject)
             {
+                // Only the name has to be unique; two triggers may share the same descriptor.
+                if (_triggerNameLookupTable.ContainsKey(name))
+                    throw ExceptionBuilder.TriggerAlreadyExists();
+
                 trigger = new ImaqTrigger(_session, name, descriptor);
                 _triggers.Add(trigger);
                 // After the append, the new trigger is the last element. For example, adding "A"
@@ -92,11 +92,11 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 if (index < 0)
                     throw ExceptionBuilder.ArgumentLessThanZero("index");
 
-                if (index >= Count)
-                    throw ExceptionBuilder.ArgumentGreaterThanCount("index");
-
                 lock (TriggerCollectionLockObject)
                 {
+                    if (index >= Count)
+                        throw ExceptionBuilder.ArgumentGreaterThanCount("index");
+
                     return _triggers[index];
                 }
             }

@@ -108,6 +108,9 @@ namespace Imaq.Tests
                 Assert.Equal((Frame(first) + 3 + 30 + 29 + 39) & 0xFF, areaArray.U8[39, 29]);
 
                 Events<ImaqImageAcquiredEventArgs> snapped = new Events<ImaqImageAcquiredEventArgs>();
+                EventHandler<ImaqImageAcquiredEventArgs> once = null;
+                once = (sender, e) => session.SnapImageCompleted -= once;
+                session.SnapImageCompleted += once;
                 session.SnapImageCompleted += snapped.Handler;
                 session.SnapAsync(new VisionImage(), "image");
                 ImaqImageAcquiredEventArgs imageArgs = snapped.Wait();
@@ -234,6 +237,9 @@ namespace Imaq.Tests
                 session.Acquisition.CopyArea(ImaqSpecialBuffer.Last, roi, ImaqOverwriteMode.GetOldest, small);
 
                 Events<AsyncCompletedEventArgs> done = new Events<AsyncCompletedEventArgs>();
+                EventHandler<AsyncCompletedEventArgs> once = null;
+                once = (sender, e) => session.Acquisition.AcquireCompleted -= once;
+                session.Acquisition.AcquireCompleted += once;
                 session.Acquisition.AcquireCompleted += done.Handler;
                 session.Acquisition.AcquireAsync();
                 Assert.Null(done.Wait().Error);
@@ -391,6 +397,9 @@ namespace Imaq.Tests
                 ImaqSignalEventDescriptor frameDone = new ImaqSignalEventDescriptor(ImaqSignalStatus.FrameDone, ImaqSignalState.High);
                 session.SignalEvents.AddSignal("frame", frameDone);
                 session.SignalEvents.RemoveSignal(frameDone);
+                session.SignalEvents.AddSignal("frame", frameDone);
+                session.SignalEvents.RemoveSignal(new ImaqSignalEventDescriptor(ImaqSignalStatus.FrameDone, ImaqSignalState.High));
+                Assert.Null(session.SignalEvents["frame"]);
                 session.SignalEvents.AddSignal("frame", frameDone);
                 session.SignalEvents.Clear();
                 Assert.Equal(0, session.SignalEvents.Count);

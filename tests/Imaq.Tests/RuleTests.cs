@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Runtime.Serialization;
 using System.Threading;
 using NationalInstruments.Vision;
 using NationalInstruments.Vision.Acquisition.Imaq;
@@ -20,7 +21,10 @@ namespace Imaq.Tests
         {
             Assert.Throws<ArgumentNullException>(() => new ImaqSession(null));
             Assert.Throws<ArgumentException>(() => new ImaqSession(""));
-            AssertError(ImaqError.InterfaceNotFound, () => new ImaqSession("img9"));
+            ImaqException error = Assert.Throws<ImaqException>(() => new ImaqSession("img9"));
+            SerializationInfo info = new SerializationInfo(typeof(ImaqException), new FormatterConverter());
+            error.GetObjectData(info, new StreamingContext());
+            Assert.Equal(ImaqError.InterfaceNotFound, (ImaqError)info.GetInt32("Error"));
         }
 
         [Fact]
