@@ -3,7 +3,7 @@
  * declared value type. GetValue reads the attribute from the driver and boxes it as int, ulong,
  * double, string or uint[]. SetValue accepts certain boxed .NET types, converts the value to the
  * declared type and writes it. Name and DisplayName are fetched from the driver on each access,
- * while Key and Type come from fields set by the constructor in ImaqAttribute.2.cs.
+ * while Key and Type come from fields set by the constructor in ImaqAttribute.Description.cs.
  */
 namespace NationalInstruments.Vision.Acquisition.Imaq
 {

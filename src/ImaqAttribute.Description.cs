@@ -3,8 +3,8 @@
  * The constructor records the key and both type codes in the fields declared in ImaqAttribute.cs,
  * then queries the driver once for the attribute's session type, case sensitivity, readability,
  * writability and serviced mode commands, and stores the answers in fields. The descriptive
- * properties return these stored values and do not contact the driver again. Only derived classes read or write the attribute's
- * value, through the Session and Key exposed here.
+ * properties return these stored values and do not contact the driver again. The value itself is
+ * read and written through the Session and Key declared in ImaqAttribute.cs.
  */
 using System;
 using System.Globalization;
