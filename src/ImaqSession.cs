@@ -848,11 +848,9 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (SnapImageCompletedLockObject)
             {
-                // The loop variable shares this method's name and hides it, so each call in the
-                // loop invokes a subscriber rather than this method.
-                foreach (EventHandler<ImaqImageAcquiredEventArgs> OnSnapImageCompleted in _snapImageCompletedEventHandlers.ToArray())
+                foreach (EventHandler<ImaqImageAcquiredEventArgs> handler in _snapImageCompletedEventHandlers.ToArray())
                 {
-                    OnSnapImageCompleted(sender, e);
+                    handler(sender, e);
                 }
             }
         }
@@ -979,9 +977,9 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (SnapPixelArrayCompletedLockObject)
             {
-                foreach (EventHandler<ImaqPixelArrayAcquiredEventArgs> OnSnapPixelArrayCompleted in _snapPixelArrayCompletedEventHandlers.ToArray())
+                foreach (EventHandler<ImaqPixelArrayAcquiredEventArgs> handler in _snapPixelArrayCompletedEventHandlers.ToArray())
                 {
-                    OnSnapPixelArrayCompleted(sender, e);
+                    handler(sender, e);
                 }
             }
         }
@@ -1217,9 +1215,9 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (GrabImageCompletedLockObject)
             {
-                foreach (EventHandler<ImaqImageAcquiredEventArgs> OnGrabImageCompleted in _grabImageCompletedEventHandlers.ToArray())
+                foreach (EventHandler<ImaqImageAcquiredEventArgs> handler in _grabImageCompletedEventHandlers.ToArray())
                 {
-                    OnGrabImageCompleted(sender, e);
+                    handler(sender, e);
                 }
             }
         }
@@ -1332,9 +1330,9 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (GrabPixelArrayCompletedLockObject)
             {
-                foreach (EventHandler<ImaqPixelArrayAcquiredEventArgs> OnGrabPixelArrayCompleted in _grabPixelArrayCompletedEventHandlers.ToArray())
+                foreach (EventHandler<ImaqPixelArrayAcquiredEventArgs> handler in _grabPixelArrayCompletedEventHandlers.ToArray())
                 {
-                    OnGrabPixelArrayCompleted(sender, e);
+                    handler(sender, e);
                 }
             }
         }
@@ -1572,9 +1570,9 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (SequenceSetupCompletedLockObject)
             {
-                foreach (EventHandler<AsyncCompletedEventArgs> OnSequenceSetupCompleted in _sequenceSetupCompletedEventHandlers.ToArray())
+                foreach (EventHandler<AsyncCompletedEventArgs> handler in _sequenceSetupCompletedEventHandlers.ToArray())
                 {
-                    OnSequenceSetupCompleted(sender, e);
+                    handler(sender, e);
                 }
             }
         }
@@ -1715,9 +1713,9 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             lock (SignalEventAcquiredLockObject)
             {
-                foreach (EventHandler<ImaqSignalEventArgs> OnSignalEventAcquired in _signalEventAcquiredEventHandlers.ToArray())
+                foreach (EventHandler<ImaqSignalEventArgs> handler in _signalEventAcquiredEventHandlers.ToArray())
                 {
-                    OnSignalEventAcquired(sender, e);
+                    handler(sender, e);
                 }
             }
         }
