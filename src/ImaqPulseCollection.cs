@@ -105,7 +105,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 throw ExceptionBuilder.InvalidEnumArgument("pulseMode", (int)pulseMode, typeof(ImaqPulseMode));
 
             ImaqPulse pulse;
-            int pulseCollectionCount;
+            int pulseIndex;
 
             lock (PulseCollectionLockObject)
             {
@@ -119,8 +119,8 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 _pulses.Add(pulse);
                 // After the Add, Count minus one is the new pulse's index. With two pulses already
                 // present, Count becomes 3 and the name maps to 2.
-                pulseCollectionCount = this.Count - 1;
-                _pulseNameLookupTable.Add(name, pulseCollectionCount);
+                pulseIndex = this.Count - 1;
+                _pulseNameLookupTable.Add(name, pulseIndex);
             }
         }
 
@@ -180,7 +180,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 throw ExceptionBuilder.InvalidEnumArgument("pulseMode", (int)pulseMode, typeof(ImaqPulseMode));
 
             ImaqPulse pulse;
-            int pulseCollectionCount;
+            int pulseIndex;
 
             lock (PulseCollectionLockObject)
             {
@@ -191,8 +191,8 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 _pulses.Add(pulse);
                 // Same index derivation as in the other overload: the pulse just appended sits at
                 // Count minus one.
-                pulseCollectionCount = this.Count - 1;
-                _pulseNameLookupTable.Add(name, pulseCollectionCount);
+                pulseIndex = this.Count - 1;
+                _pulseNameLookupTable.Add(name, pulseIndex);
             }
         }
 
@@ -257,7 +257,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 if (name.Length == 0)
                     throw ExceptionBuilder.EmptyString("name");
 
-                int pulseCollectionCount;
+                int pulseIndex;
 
                 lock (PulseCollectionLockObject)
                 {
@@ -265,8 +265,8 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                     // through its stored index to the list entry.
                     if (_pulseNameLookupTable.ContainsKey(name))
                     {
-                        pulseCollectionCount = _pulseNameLookupTable[name];
-                        return _pulses[pulseCollectionCount];
+                        pulseIndex = _pulseNameLookupTable[name];
+                        return _pulses[pulseIndex];
                     }
 
                     return null;
@@ -329,7 +329,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
         #endregion
 
-        #region Overriden methodz
+        #region Overridden methods
 
         /// <summary>
         /// Returns a string that represents the current object.
@@ -354,8 +354,8 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
         /// </summary>
         IEnumerator<ImaqPulse> IEnumerable<ImaqPulse>.GetEnumerator()
         {
-            for (int pulseCollectionCount = 0; pulseCollectionCount < this.Count; pulseCollectionCount++)
-                yield return this[pulseCollectionCount];
+            for (int pulseIndex = 0; pulseIndex < this.Count; pulseIndex++)
+                yield return this[pulseIndex];
         }
 
         #endregion
@@ -368,8 +368,8 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
         /// </summary>
         IEnumerator IEnumerable.GetEnumerator()
         {
-            for (int pulseCollectionCount = 0; pulseCollectionCount < this.Count; pulseCollectionCount++)
-                yield return this[pulseCollectionCount];
+            for (int pulseIndex = 0; pulseIndex < this.Count; pulseIndex++)
+                yield return this[pulseIndex];
         }
 
         #endregion
