@@ -490,7 +490,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
             // is passed to the exception builder as an int.
             if (!Enum.IsDefined(typeof(ImaqSpecialBuffer), requestedBuffer))
                 throw ExceptionBuilderBase.InvalidEnumArgument(
-                    "requestedBuffer", (int)((uint)requestedBuffer), typeof(ImaqSpecialBuffer));
+                    "requestedBuffer", (int)requestedBuffer, typeof(ImaqSpecialBuffer));
 
             int bufferIndex;
             lock (_session.AcquisitionLockObject)
@@ -586,7 +586,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             if (!Enum.IsDefined(typeof(ImaqSpecialBuffer), requestedBuffer))
                 throw ExceptionBuilderBase.InvalidEnumArgument(
-                    "requestedBuffer", (int)((uint)requestedBuffer), typeof(ImaqSpecialBuffer));
+                    "requestedBuffer", (int)requestedBuffer, typeof(ImaqSpecialBuffer));
 
             if (roi == null)
                 throw ExceptionBuilderBase.ArgumentNull("roi");
@@ -681,7 +681,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             if (!Enum.IsDefined(typeof(ImaqSpecialBuffer), requestedBuffer))
                 throw ExceptionBuilderBase.InvalidEnumArgument(
-                    "requestedBuffer", (int)((uint)requestedBuffer), typeof(ImaqSpecialBuffer));
+                    "requestedBuffer", (int)requestedBuffer, typeof(ImaqSpecialBuffer));
 
             if (roi == null)
                 throw ExceptionBuilderBase.ArgumentNull("roi");
@@ -756,7 +756,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             if (!Enum.IsDefined(typeof(ImaqSpecialBuffer), requestedBuffer))
                 throw ExceptionBuilderBase.InvalidEnumArgument(
-                    "requestedBuffer", (int)((uint)requestedBuffer), typeof(ImaqSpecialBuffer));
+                    "requestedBuffer", (int)requestedBuffer, typeof(ImaqSpecialBuffer));
 
             if (!Enum.IsDefined(typeof(ImaqOverwriteMode), overwriteMode))
                 throw ExceptionBuilderBase.InvalidEnumArgument(
@@ -827,7 +827,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 
             if (!Enum.IsDefined(typeof(ImaqSpecialBuffer), requestedBuffer))
                 throw ExceptionBuilderBase.InvalidEnumArgument(
-                    "requestedBuffer", (int)((uint)requestedBuffer), typeof(ImaqSpecialBuffer));
+                    "requestedBuffer", (int)requestedBuffer, typeof(ImaqSpecialBuffer));
 
             if (!Enum.IsDefined(typeof(ImaqOverwriteMode), overwriteMode))
                 throw ExceptionBuilderBase.InvalidEnumArgument(

@@ -329,7 +329,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 				else if (t == typeof(double))
 				{
 					double d = (double)value;
-					ImaqAttributeManager.SetAttribute(_session.Handle, _key, (double)d);
+					ImaqAttributeManager.SetAttribute(_session.Handle, _key, d);
 				}
 				else
 					throw ExceptionBuilder.UnsupportedDataType();

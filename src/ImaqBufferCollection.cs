@@ -107,7 +107,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 // Byte size is the buffer's row width in pixels times the session height times
                 // bytes per pixel. For example, 648 row pixels, 480 rows and 1 byte per pixel give
                 // 311040 bytes.
-                int actualSize = (int)(buffer.RowPixels * session.Height * buffer.BytesPerPixel);
+                int actualSize = buffer.RowPixels * session.Height * buffer.BytesPerPixel;
 
                 // set the element address
                 ImaqBufferManager.SetBufferElement(_bufferListHandle, i, ImaqBufferItemType.Address, buffer.Buffer.ToInt64());
