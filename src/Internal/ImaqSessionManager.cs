@@ -291,7 +291,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq.Internal
                 return result;
             };
             int status = SimulatedDriver.WaitForSignalAsync(handle.Id, (int)descriptor.Type, descriptor.SignalIdentifier, (int)descriptor.State, driverCallback, data);
-            if (status != 0)
+            if (status != SimulatedDriver.Success)
                 Marshal.FreeHGlobal(data);
             Check(status);
         }
