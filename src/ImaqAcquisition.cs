@@ -336,7 +336,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                         _callbackManager.RemoveEventHandler(AcquireCompletedEventKey,
                             _acquireCompletedEventHandler);
 
-                        // At this point, we won't be needing the ContinuousCompletionCallback installed
+                        // At this point, we won't be needing the continuous driver callback installed
                         _continuousAcquisitionDriverCallbackInstalled = false;
                     }
                 }

@@ -107,7 +107,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
                 // key is already present; the name is added first, because a repeated key also
                 // repeats its name, so a duplicate leaves the tables and the items unchanged.
                 int index = this.Items.Count;
-                // The name comes from the driver query made in the ImaqAttribute constructor.
+                // The name is read from the driver through ImaqAttribute.Name.
                 _attributeNameLookupTable.Add(attribute.Name, index);
                 _attributeKeyLookupTable.Add(key, index);
                 this.Items.Add(attribute);

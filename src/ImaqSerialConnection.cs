@@ -90,7 +90,7 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
         /// <remarks>
         /// If you call this function and not enough bytes are received, a timeout error occurs, 
         /// but the value you provide as an argument still is returned. Use 
-        /// <see cref="ImaqException.Code"/>
+        /// <see cref="ImaqException.Error"/>
         /// to see if a timeout error (-1074388264) occurred.
         /// </remarks> 
         /// <exception cref="ImaqException">
