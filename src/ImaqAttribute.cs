@@ -350,8 +350,8 @@ namespace NationalInstruments.Vision.Acquisition.Imaq
 				// ArrayLength here.
 				if (t == typeof(uint[]))
 				{
-					uint[] i = value as uint[];
-					ImaqAttributeManager.SetAttribute(_session.Handle, _key, i);
+					uint[] uArray = value as uint[];
+					ImaqAttributeManager.SetAttribute(_session.Handle, _key, uArray);
 				}
 				else
 					throw ExceptionBuilder.UnsupportedDataType();
